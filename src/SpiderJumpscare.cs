@@ -383,6 +383,7 @@ internal class SpiderEnemy : MonoBehaviour
 
     private void OnDestroy()
     {
+        ModAudio.Stop(_audio);
         SpiderPlugin.SpiderGone(this);
     }
 }
