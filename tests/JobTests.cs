@@ -219,6 +219,18 @@ public class JobTests
     }
 
     [Fact]
+    public void Chase_VanishesAfter2sOffTheNavmesh()
+    {
+        SpiderPlugin.Speed.Value = 0f;
+        Press();
+        Spider.transform.position = new Vector3(0f, 5f, -15f);
+        Level.Run(1.9f);
+        Assert.True(Spider);
+        Level.Run(0.2f);
+        Assert.False(Spider);
+    }
+
+    [Fact]
     public void Chase_CatchesOnlyWithin2_5mUpOrDown()
     {
         PlayerAvatar.instance.transform.position = new Vector3(0f, 2.6f, 0f);
