@@ -29,15 +29,15 @@ for (int frame = 1; frame <= seconds * Level.FramesPerSecond; frame++)
         Input.Press(press.key);
     }
     Level.Run(1f / Level.FramesPerSecond);
-    var player = PlayerAvatar.instance.playerTransform.position;
     if (frame % Level.FramesPerSecond == 0)
         foreach (var spider in UnityEngine.Object.FindObjectsOfType<NavMeshAgent>())
         {
             var size = UnityEngine.Object.FindObjectsOfType<Renderer>().First(r => r.name == "Quad").transform.localScale;
-            Console.WriteLine($"[Host] {second:F0}s: spider {Vector3.Distance(spider.transform.position, player):F1}m away, {size.x:F2}m x {size.y:F2}m");
+            float distance = Vector3.Distance(spider.transform.position, PlayerAvatar.instance.playerTransform.position);
+            Console.WriteLine($"[Host] {second:F0}s: spider {distance:F1}m away, {size.x:F2}m x {size.y:F2}m");
         }
     var image = UnityEngine.Object.FindObjectsOfType<RawImage>().FirstOrDefault();
-    string now = image ? $"full-screen picture {image.texture.width}x{image.texture.height} on a {Screen.width}x{Screen.height} screen, uvRect {image.uvRect}" : null;
+    string now = image ? $"full-screen picture {image.texture?.width}x{image.texture?.height} on a {Screen.width}x{Screen.height} screen, uvRect {image.uvRect}" : null;
     if (now != shown) Console.WriteLine($"[Host] {second:F1}s: " + (now ?? "full-screen picture gone"));
     shown = now;
 }
