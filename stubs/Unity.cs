@@ -455,8 +455,9 @@ namespace UnityEngine.AI
             {
                 var (c, x, z) = areas[i];
                 var q = new Vector3(Math.Clamp(p.x, c.x - x / 2, c.x + x / 2), c.y, Math.Clamp(p.z, c.z - z / 2, c.z + z / 2));
-                if (Vector3.Distance(p, q) > maxDistance) continue;
-                maxDistance = Vector3.Distance(p, q);
+                float distance = Vector3.Distance(p, q);
+                if (distance > maxDistance) continue;
+                maxDistance = distance;
                 best = i;
                 nearest = q;
             }
