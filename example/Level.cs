@@ -20,7 +20,7 @@ public static class Level
 
     public static void Run(float seconds)
     {
-        for (int i = 0; i < Mathf.Max(1, (int)(seconds * FramesPerSecond + 0.5f)); i++) Engine.Frame(1f / FramesPerSecond);
+        for (int i = 0, frames = Mathf.Max(1, (int)(seconds * FramesPerSecond + 0.5f)); i < frames; i++) Engine.Frame(1f / FramesPerSecond);
     }
 
     public static GameObject Box(Vector3 centre, Vector3 size)
