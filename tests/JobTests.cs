@@ -32,7 +32,8 @@ public class JobTests
     static Transform Quad => Object.FindObjectsOfType<Renderer>().Single(r => r.name == "Quad").transform;
     static Vector3 Player => PlayerAvatar.instance.playerTransform.position;
     static List<LevelPoint> Points => LevelGenerator.Instance.LevelPathPoints;
-    int Spawns => log.ToString().Split("Spider spawned").Length - 1;
+    int Logged(string text) => log.ToString().Split(text).Length - 1;
+    int Spawns => Logged("Spider spawned");
 
     static float RunUntil(Func<bool> done, float seconds)
     {
@@ -117,7 +118,7 @@ public class JobTests
         SpiderPlugin.FirstSpawnDelay.Value = -240f;
         KeepOnlyPoint(0f, 0f, -15f, truck: true);
         Level.Run(3.1f);
-        Assert.Equal(3, log.ToString().Split("No hidden, reachable spawn point").Length - 1);
+        Assert.Equal(3, Logged("No hidden, reachable spawn point"));
     }
 
     [Theory]
