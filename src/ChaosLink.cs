@@ -14,8 +14,8 @@ internal static class ChaosLink
 
     private static bool Find()
     {
-        if (_active != null) return true;
-        // Searches at most every 2 s of unscaled time until the plugin type is found, because
+        if (_active != null && _mult != null) return true;
+        // Searches at most every 2 s of unscaled time until the plugin type and both fields are found, because
         // scanning every loaded assembly on each call would be costly.
         if (Time.unscaledTime < _nextSearch) return false;
         _nextSearch = Time.unscaledTime + 2f;
