@@ -205,10 +205,10 @@ public class SpiderPlugin : BaseUnityPlugin
             if (!UnityEngine.AI.NavMesh.SamplePosition(p, out var nh, 2f, -1)) continue;
             // The test point is 1.2 m above the ground so the body, not the floor, must be hidden.
             if (!force && cam != null && CanSee(cam, nh.position + Vector3.up * 1.2f)) continue;
-            var path2 = new UnityEngine.AI.NavMeshPath();
+            var route = new UnityEngine.AI.NavMeshPath();
             // Partial paths are rejected because the spider could not reach the player.
-            if (!UnityEngine.AI.NavMesh.CalculatePath(nh.position, target, -1, path2) ||
-                path2.status != UnityEngine.AI.NavMeshPathStatus.PathComplete) continue;
+            if (!UnityEngine.AI.NavMesh.CalculatePath(nh.position, target, -1, route) ||
+                route.status != UnityEngine.AI.NavMeshPathStatus.PathComplete) continue;
 
             var go = new GameObject("SpiderEnemy");
             go.transform.position = nh.position;
@@ -355,7 +355,7 @@ internal class SpiderEnemy : MonoBehaviour
         float vertical = Mathf.Abs(off.y);
         off.y = 0f;
         float horizontal = off.magnitude;
-        var cam0 = Camera.main != null ? Camera.main : SemiFunc.MainCamera();
+        var cam = Camera.main != null ? Camera.main : SemiFunc.MainCamera();
         // A catch needs under 1.4 m horizontally and under 2.5 m vertically.
         if (horizontal < 1.4f && vertical < 2.5f)
         {
@@ -364,9 +364,9 @@ internal class SpiderEnemy : MonoBehaviour
         }
 
         // Face the player (only around the vertical axis).
-        if (cam0 != null)
+        if (cam != null)
         {
-            Vector3 look = transform.position - cam0.transform.position;
+            Vector3 look = transform.position - cam.transform.position;
             look.y = 0f;
             // Skipped when the camera is almost directly above, where the flattened direction
             // degenerates.
