@@ -240,7 +240,7 @@ public class SpiderPlugin : BaseUnityPlugin
     internal static void TriggerJumpscare()
     {
         // Passes null when no spider exists.
-        TriggerJumpscare(_spider != null ? _spider.transform.position : (Vector3?)null);
+        TriggerJumpscare(_spider != null ? _spider.transform.position : null);
     }
 
     internal static void TriggerJumpscare(Vector3? spiderPosition)
